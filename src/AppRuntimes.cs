@@ -285,3 +285,21 @@ public static class NativeAppInfo
 		}
     }
 }
+
+public static class AppRuntimes
+{
+	// The game's log line, printed only when the host app enables the Unity log.
+	public static void Log(string message)
+	{
+		if (NativeAppInfo.GetEnableUnityLog())
+			Debug.Log(message);
+	}
+}
+
+public static class AppRuntimesEvents
+{
+	public static event Action OnPlatformOpen;
+
+	// Raised by the host app's "platform opened" message.
+	public static void PlatformOpened() => OnPlatformOpen?.Invoke();
+}

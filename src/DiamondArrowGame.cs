@@ -456,7 +456,7 @@ namespace DiamondArrow
             var blocker = Run.Blocker(index);
             var hammer = Run.HammerArmed;
             var result = Run.Tap(index);
-            if (result == TapResult.Impossible) return;
+            if (result == TapResult.Ignored) return;
             if (result == TapResult.Blocked)
             {
                 board.Flash(index, blocker); Sound(SoundCue.Blocked); Buzz();
@@ -467,7 +467,7 @@ namespace DiamondArrow
                 // cancelling it in UseTool costs nothing.
                 if (hammer) { Save.hammer--; Persist(); }
                 board.AnimateExit(index, result == TapResult.Smashed);
-                Sound(result == TapResult.Smashed ? SoundCue.Smash : SoundCue.Clear);
+                Sound(result == TapResult.Smashed ? SoundCue.Hammer : SoundCue.Clear);
                 if (tutorialStep == 1) { tutorialStep = 2; board.TutorialArrow = -1; TutorialBubble(); }
             }
             UpdateGameHud();

@@ -132,7 +132,7 @@ namespace DiamondArrow
 			var result=new List<Vector2>(){centres[0]};
 			for (int i=1;i<centres.Count-1;i++)
 			{
-				var a=(centres[i]-centres[i-1]).normalized,b=(centres[i+1]-centres[i]).normalized;
+				Vector2 a=(centres[i]-centres[i-1]).normalized,b=(centres[i+1]-centres[i]).normalized;
 				// Near-parallel segments stay straight; a real turn is replaced by a 12-sample
 				// quadratic Bézier from .36 step before the corner to .36 step after it.
 				if (Vector2.Dot(a,b)>.99f) result.Add(centres[i]);
