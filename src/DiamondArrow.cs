@@ -163,6 +163,7 @@ namespace DiamondArrow
             for (int i = 0; i < levels.Length; i++)
             {
                 var level = levels[i];
+                int found = issues.Count;
                 var cells = new HashSet<int>();
                 if (level.number != i + 1 || level.size < 5 || level.size > 11
                     || level.seconds <= 0 || level.arrows.Length == 0)
@@ -179,6 +180,8 @@ namespace DiamondArrow
                             issues.Add("Disconnected arrow " + level.number);
                     }
                 }
+                // The solve below needs well-formed arrows, so a level with findings is not solved.
+                if (issues.Count > found) continue;
                 var run = new GameSession(level);
                 // Tapping any free arrow is enough. Removal only unblocks others, so if any order
                 // clears the level, this greedy order does too. Time never runs down here.
