@@ -129,7 +129,7 @@ namespace DiamondArrow.Example
         }
     }
 
-    static class TreeExtensions
+    public static class TreeExtensions
     {
         /// <summary>The components of a type under an object, in hierarchy order.</summary>
         public static IEnumerable<T> GetComponentsInTree<T>(this Component root) =>

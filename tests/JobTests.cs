@@ -456,5 +456,43 @@ namespace DiamondArrow.Tests
             Assert.Null(p.Game.CurrentModal);
             p.NoErrors();
         }
+
+        [Fact]
+        public void HostProfile_NameAndPhotoReplaceTheGuest_ANewNameDropsThePhoto()
+        {
+            using var p = new Play(s => { s.name = "Jade Sky"; s.avatar = 11; }).ToLobby();
+            string photo = Path.Combine(p.Folder, "me.png"), junk = Path.Combine(p.Folder, "junk.png");
+            File.WriteAllBytes(photo, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+            File.WriteAllText(junk, "not an image");
+            var lobby = p.Game.GetComponentInChildren<HomeLayoutView>();
+            p.Do("native name Zed", "native photo " + photo, "native photo " + junk);
+            Assert.Equal("Zed", lobby.nickname.text);
+            Assert.Equal((1, 1), (lobby.portrait.texture.width, lobby.portrait.texture.height));
+            p.Do("send ShowProfile");
+            Assert.Contains("text: Zed", p.Screen);
+            Assert.Equal(1, p.Game.GetComponentsInTree<Image>().Last(i => i.name == "Avatar portrait").sprite.texture.width);
+            p.Do("native name  ");
+            Assert.Equal("Jade Sky", lobby.nickname.text);
+            Assert.Equal("Avatars", lobby.portrait.texture.name);
+            p.Do("native name Zed", "click Done", "wait 0.1", "click Play", "wait 0.8");
+            ClearBoard(p);
+            Assert.Equal("Zed", p.Game.GetComponentInChildren<VictoryView>().playerName.text);
+            p.NoErrors();
+        }
+
+        [Fact]
+        public void PlatformOpen_StopsTheMusic_SavesIt_AndTheOpenSettingsSheetShowsOff()
+        {
+            using var p = new Play(s => { }).ToLobby();
+            var audio = p.Game.GetComponent<GameAudio>();
+            p.Do("wait 0.5", "click Settings");
+            Assert.True(audio.MusicSource.isPlaying);
+            p.Do("native open");
+            Assert.False(audio.MusicSource.isPlaying);
+            Assert.False(p.Saved.music);
+            var toggle = p.Game.GetComponentsInTree<Button>().Last(b => b.name == "Toggle Music");
+            Assert.Equal("OFF", toggle.GetComponentInChildren<Text>().text);
+            p.NoErrors();
+        }
     }
 }
