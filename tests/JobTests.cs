@@ -123,6 +123,7 @@ namespace DiamondArrow.Tests
             using var p = InGame();
             ClearBoard(p);
             Assert.Equal("Result", p.Game.CurrentModal);
+            Assert.Equal(SoundCue.Clear, p.Game.GetComponent<GameAudio>().LastCue);
             var save = p.Saved;
             int total = save.gems - 150;
             var screen = p.Screen;
@@ -285,9 +286,11 @@ namespace DiamondArrow.Tests
             p.Do("click Daily chest");
             Assert.Contains("OPEN FREE", p.Screen);
             p.Do("click Open chest", "wait 0.5");
+            Assert.Equal(SoundCue.ChestOpen, p.Game.GetComponent<GameAudio>().LastCue);
             Assert.Contains("button: Open chest   (not interactable)", p.Screen);
             p.Do("wait 0.6");
             Assert.Contains("VAULT UNLOCKED", p.Screen);
+            Assert.Equal(SoundCue.Reward, p.Game.GetComponent<GameAudio>().LastCue);
             Assert.True(p.Saved.gems > 150 || p.Saved.spotlight == 2);
             p.Do("click Collect");
             Assert.Contains("WATCH AD TO OPEN", p.Screen);
