@@ -14,14 +14,11 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static int frameCount { get; private set; }
-        internal static void Advance(float dt) { deltaTime = unscaledDeltaTime = dt; time += dt; unscaledTime += dt; frameCount++; }
-        internal static void Reset() { time = unscaledTime = deltaTime = unscaledDeltaTime = 0; frameCount = 0; }
+        internal static void Advance(float dt) { unscaledDeltaTime = dt; unscaledTime += dt; }
+        internal static void Reset() { unscaledTime = unscaledDeltaTime = 0; }
     }
 
     public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation }
@@ -208,7 +205,6 @@ namespace UnityEngine
                 return playing;
             }
         }
-        public bool IsPaused => paused;
         public void Play() { if (clip == null) return; playing = true; paused = false; position = 0; startedAt = Time.unscaledTime; }
         public void Stop() { playing = paused = false; position = 0; }
         public void Pause() { if (!isPlaying) return; position += Time.unscaledTime - startedAt; playing = false; paused = true; }

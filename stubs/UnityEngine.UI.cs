@@ -85,7 +85,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var listener in listeners.ToList()) listener(); }
     }
 }
@@ -150,7 +149,6 @@ namespace UnityEngine.UI
         readonly List<UIVertex> vertices = new List<UIVertex>();
         readonly List<int> indices = new List<int>();
         public int currentVertCount => vertices.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { vertices.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color color, Vector2 uv0) => vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         public void AddVert(UIVertex vertex) => vertices.Add(vertex);
@@ -171,8 +169,6 @@ namespace UnityEngine.UI
         [SerializeField] Material m_Material;
         [SerializeField] bool m_RaycastTarget = true;
         [NonSerialized] internal bool verticesDirty = true;
-        /// <summary>How many vertices the last canvas update made.</summary>
-        [NonSerialized] public int vertexCount;
 
         public virtual Color color { get => m_Color; set { m_Color = value; SetVerticesDirty(); } }
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
@@ -197,7 +193,6 @@ namespace UnityEngine.UI
             verticesDirty = false;
             var helper = new VertexHelper();
             EngineLoop.Guard(() => OnPopulateMesh(helper));
-            vertexCount = helper.currentVertCount;
         }
 
         protected virtual void OnPopulateMesh(VertexHelper vh)
@@ -258,7 +253,7 @@ namespace UnityEngine.UI
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha = 1;
-        public bool interactable = true, blocksRaycasts = true, ignoreParentGroups;
+        public bool interactable = true, ignoreParentGroups;
     }
 
     public struct ColorBlock
