@@ -43,6 +43,7 @@ namespace DiamondArrow
             view.playerName = Label(root, "Player name", 180, 60, 460, 50);
             view.level = Label(root, "Level", 40, 190, 600, 60);
             view.chapter = Label(root, "Chapter", 40, 250, 600, 40);
+            Widget<VictoryBurst>(root, "Victory burst", 120, 280, 450, 170);
             view.stars = new RawImage[3];
             for (int i = 0; i < 3; i++) view.stars[i] = Widget<RawImage>(root, "Star " + (i + 1), 160 + i * 130, 310, 110, 110);
             view.performance = Label(root, "Performance", 40, 440, 600, 40);
