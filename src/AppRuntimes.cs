@@ -150,9 +150,9 @@ public class FBHandler
 
 	private static void OnLogEvent(string eventName, string data)
 	{
-		// Data that parses to an array or a plain value, not an object, is dropped without
-		// logging.
-		JObject jsonObj = JToken.Parse(data) as JObject;
+		// Empty or missing data logs like "{}". Data that parses to an array or a plain value,
+		// not an object, is dropped without logging.
+		JObject jsonObj = string.IsNullOrWhiteSpace(data) ? new JObject() : JToken.Parse(data) as JObject;
 		if (null == jsonObj)
 			return;
 

@@ -31,6 +31,9 @@ namespace DiamondArrow.Tests
             FBHandler.LogEvent("addtocart", "{\"value\":3}");
             FBHandler.LogEvent(" purchased ", "{\"value\":4.5,\"currency\":\"USD\"}");
             FBHandler.LogEvent("level_up", "{}");
+            // The data is optional: empty or missing data logs like "{}".
+            FBHandler.LogEvent("tutorial_done", "");
+            FBHandler.LogEvent("session", null);
             FBHandler.LogEvent("  ", "{\"value\":9}");
             FBHandler.LogEvent("array", "[1,2]");
             FBHandler.LogEvent("plain", "5");
@@ -39,9 +42,9 @@ namespace DiamondArrow.Tests
             FBHandler.Init("1234", "token");
 
             Assert.Equal(1, FB.ActivateAppCount);
-            Assert.Equal(new[] { AppEventName.CompletedRegistration, AppEventName.AddedToWishlist, AppEventName.AddedToCart, FB.PurchaseEventName, "level_up" },
+            Assert.Equal(new[] { AppEventName.CompletedRegistration, AppEventName.AddedToWishlist, AppEventName.AddedToCart, FB.PurchaseEventName, "level_up", "tutorial_done", "session" },
                 FB.Logged.Select(e => e.Name));
-            Assert.Equal(new float?[] { 1, 2, 3, 4.5f, 0 }, FB.Logged.Select(e => e.Value));
+            Assert.Equal(new float?[] { 1, 2, 3, 4.5f, 0, 0, 0 }, FB.Logged.Select(e => e.Value));
             Assert.Equal("EUR", FB.Logged[1].Parameters[AppEventParameterName.Currency]);
             Assert.Equal("", FB.Logged[0].Parameters[AppEventParameterName.Currency]);
             var purchase = FB.Logged[3];

@@ -153,12 +153,13 @@ namespace DiamondArrow.Tests
             Assert.Equal(new[] { "Unsolvable level 1" }, Issues(L(1, 5, 60, A(0, 0, 1, 0), A(3, 0, 2, 0))));
         }
 
-        // Kept apart so the findings above still run: Validate throws IndexOutOfRangeException here,
-        // because its solvability pass calls GameSession.Blocker, which reads cells[Length - 2].
+        // Kept apart so the findings above still run if the solvability pass ever reaches a broken
+        // arrow: GameSession.Blocker reads cells[Length - 2] and steps from the neck to the head.
         [Fact]
-        public void Validate_ReportsShortArrow()
+        public void Validate_ReportsShortArrowAndRepeatedHead_WithoutSolving()
         {
             Assert.Equal(new[] { "Short arrow 1" }, Issues(L(1, 5, 60, A(0, 0, 1, 0), A(3, 3))));
+            Assert.Equal(new[] { "Overlapping/outside cell 1", "Disconnected arrow 1" }, Issues(L(1, 5, 60, A(0, 0, 1, 0, 1, 0))));
         }
 
         [Fact]
