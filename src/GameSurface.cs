@@ -61,7 +61,7 @@ namespace DiamondArrow
 					// The last two cells set the head direction, so every arrow needs at least two
 					// cells; the bounds reach 0.22 cell past the head so the head triangle is
 					// included when centring.
-					var tail=a.cells[a.cells.Length-1];var support=a.cells[a.cells.Length-2];var exit=new Vector2(tail.x,tail.y)+new Vector2(tail.x-support.x,tail.y-support.y)*.22f;
+					var head=a.cells[a.cells.Length-1];var neck=a.cells[a.cells.Length-2];var exit=new Vector2(head.x,head.y)+new Vector2(head.x-neck.x,head.y-neck.y)*.22f;
 					min=Vector2.Min(min,exit);max=Vector2.Max(max,exit);
 				}
 				contentCenter=(min+max)*.5f;
@@ -108,8 +108,8 @@ namespace DiamondArrow
 			EnsurePaths();blocked=index;blocker=other;flashUntil=Now+.45f;bumpedAt[index]=Now;if (other>=0) hitAt[other]=Now;
 			// Shorten the bump by the number of empty cells between the head and blocker.
 			var cells=level.arrows[index].cells;
-			var head=cells[cells.Length-1];var tail=cells[cells.Length-2];
-			int dx=head.x-tail.x,dy=head.y-tail.y,gap=1,x=head.x+dx,y=head.y+dy;
+			var head=cells[cells.Length-1];var neck=cells[cells.Length-2];
+			int dx=head.x-neck.x,dy=head.y-neck.y,gap=1,x=head.x+dx,y=head.y+dy;
 			// Walks from the head cell in the head direction and stops at a cell owned by `other`
 			// or at the board edge; gap counts the cells stepped through, starting at 1.
 			while (x>=0 && y>=0 && x<level.size && y<level.size && occupants[x,y]!=other) { x+=dx;y+=dy;gap++; }
@@ -309,7 +309,7 @@ namespace DiamondArrow
 		public readonly float[] Distances;
 		public float Length => Distances[Distances.Length - 1];
 		public Vector2 Direction => (Points[Points.Length-1]-Points[Points.Length-2]).normalized;
-		public ArrowMotionPath(System.Collections.Generic.IList<Vector2> points)
+		public ArrowMotionPath(IList<Vector2> points)
 		{
 			Points=new Vector2[points.Count];Distances=new float[points.Count];
 			for (int i=0;i<points.Count;i++) {Points[i]=points[i];if(i>0)Distances[i]=Distances[i-1]+Vector2.Distance(points[i-1],points[i]);}
@@ -323,7 +323,7 @@ namespace DiamondArrow
 			for (int i=1;i<Distances.Length;i++) if(distance<=Distances[i])return Vector2.Lerp(Points[i-1],Points[i],Mathf.InverseLerp(Distances[i-1],Distances[i],distance));
 			return Points[Points.Length-1];
 		}
-		public void Window(float travel,System.Collections.Generic.List<Vector2> output)
+		public void Window(float travel,List<Vector2> output)
 		{
 			// Returns the body shifted forward by travel with its length kept; interior points
 			// within .001 of either end are dropped to avoid duplicate vertices.
