@@ -95,7 +95,7 @@ namespace DiamondArrow
             {
                 // Avatars are a 3×2 grid and are flipped the same way. Save.avatar values 10–15
                 // map to indices 0–5 in PlayerPortrait; any other value falls back to icons[0].
-                avatarSprites = new Sprite[6];
+                avatarSprites = new Sprite[AvatarCatalog.NewCount];
                 var width = theme.avatarAtlas.width / 3f;
                 var height = theme.avatarAtlas.height / 2f;
                 for (var i = 0; i < avatarSprites.Length; i++)
@@ -299,7 +299,7 @@ namespace DiamondArrow
 
         Sprite PlayerPortrait()
         {
-            var index = Save.avatar - 10;
+            var index = Save.avatar - AvatarCatalog.LegacyCount;
             var local = avatarSprites != null && index >= 0 && index < avatarSprites.Length
                 ? avatarSprites[index] : icons[0];
             // A portrait supplied by the platform always wins over the locally chosen avatar.
@@ -743,9 +743,9 @@ namespace DiamondArrow
             artwork.raycastTarget = false;
             var button = hitbox.gameObject.AddComponent<Button>();
             button.targetGraphic = artwork;
-            var close = button.colors;
-            close.pressedColor = new Color(.6f, .45f, .7f);
-            button.colors = close;
+            var colors = button.colors;
+            colors.pressedColor = new Color(.6f, .45f, .7f);
+            button.colors = colors;
             hitbox.gameObject.AddComponent<ButtonDepth>();
             button.onClick.AddListener(() => { Sound(SoundCue.Tap); if (!chestBusy) CloseAndRefresh(); });
         }
@@ -1027,24 +1027,24 @@ namespace DiamondArrow
             var sheet = Sheet("DAILY CHECK-IN", 944);
             for (var i = 1; i <= 7; i++)
             {
-                var row = i == 7; var claimed = i < shown || (i == shown && today); var active = i == shown && !today;
+                var fullWidth = i == 7; var claimed = i < shown || (i == shown && today); var active = i == shown && !today;
                 var sheetWidth = sheet.rect.width;
                 // This gives two 288-wide columns at x = 40 and 352, with rows at y = 142, 304,
                 // 466 and 628. Day 7 spans the full width.
                 var columnWidth = (sheetWidth - 80 - 24) / 2;
                 var gridLeft = (i - 1) % 2 * (columnWidth + 24);
                 var x = 40 + gridLeft; var y = 142 + (i - 1) / 2 * 162;
-                var card = Panel(sheet, "Day " + i, x, y, row ? sheetWidth - 80 : columnWidth, 138, false);
-                card.GetComponent<NeonPanel>().top = active ? Neon.Hex("#503649") : row ? Neon.Hex("#3C2149") : Neon.Hex("#2D1B3B");
+                var card = Panel(sheet, "Day " + i, x, y, fullWidth ? sheetWidth - 80 : columnWidth, 138, false);
+                card.GetComponent<NeonPanel>().top = active ? Neon.Hex("#503649") : fullWidth ? Neon.Hex("#3C2149") : Neon.Hex("#2D1B3B");
                 if (active) Rule(card, 6, 36, 4, Neon.Gold, 66);
-                var textX = row ? 182 : 98;
-                var textWidth = (row ? sheetWidth - 80 : columnWidth) - textX - 16;
+                var textX = fullWidth ? 182 : 98;
+                var textWidth = (fullWidth ? sheetWidth - 80 : columnWidth) - textX - 16;
                 var label = "DAY " + i;
                 if (active) label = "TODAY  ·  " + label;
                 if (claimed) label += "  ·  CLAIMED";
                 Label(card, label, textX, 29, textWidth, 28, 18, active ? Neon.Gold : Neon.Muted, TextAnchor.MiddleLeft);
-                Label(card, Economy.CheckinLabels[i - 1], textX, 68, textWidth, 40, row ? 27 : 23, claimed ? Neon.Muted : Color.white, TextAnchor.MiddleLeft);
-                if (row) { Icon(card, 1, 24, 38, 62); Icon(card, 11, 96, 38, 62); } else Icon(card, i == 4 ? 10 : 1, 20, 38, 62);
+                Label(card, Economy.CheckinLabels[i - 1], textX, 68, textWidth, 40, fullWidth ? 27 : 23, claimed ? Neon.Muted : Color.white, TextAnchor.MiddleLeft);
+                if (fullWidth) { Icon(card, 1, 24, 38, 62); Icon(card, 11, 96, 38, 62); } else Icon(card, i == 4 ? 10 : 1, 20, 38, 62);
             }
             FooterButton(sheet, "Claim", 70, 540, today ? "CLAIMED TODAY" : "CLAIM DAY " + shown, () =>
             { if (!Economy.CheckIn(Save, Today)) return; Persist(); Sound(SoundCue.Reward); ShowCheckin(); }, !today).GetComponent<Button>().interactable = !today;
@@ -1115,8 +1115,8 @@ namespace DiamondArrow
             {
                 // The block is checked before Tap, so a blocked arrow only flashes and Tap is only
                 // called for clear arrows.
-                var blocked = practice.Blocker(index);
-                if (blocked >= 0) { visual.Flash(index, blocked); hint.text = "Blocked. Clear the arrow in front first."; return; }
+                var blocker = practice.Blocker(index);
+                if (blocker >= 0) { visual.Flash(index, blocker); hint.text = "Blocked. Clear the arrow in front first."; return; }
                 if (practice.Tap(index) != TapResult.Removed) return;
                 visual.AnimateExit(index, false); hint.text = practice.Remaining == 0 ? "Board cleared!" : "Clear the next arrow.";
             };
