@@ -160,7 +160,7 @@ public class FBHandler
 		// A missing "value" logs as 0, and a missing "currency" logs as an empty string.
 		if (jsonObj.TryGetValue("value", out JToken valueObj))
 		{
-			value = (float)valueObj.Value<float>();
+			value = valueObj.Value<float>();
 		}
 
 		string currency = String.Empty;
@@ -221,7 +221,7 @@ public static class Https
 				if (request.result != UnityWebRequest.Result.Success)
 				{
 					Debug.LogError($"POST request failed. url:{url} " +
-					$"error:" + request.error + " " + $"responseCode:{request.responseCode}");
+					$"error:{request.error} responseCode:{request.responseCode}");
 					onRequestError?.Invoke(request.error);
 					// Failure returns default(T): null for reference types and zero for value
 					// types.
